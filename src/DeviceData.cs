@@ -149,11 +149,13 @@ namespace WelnoDor
                         // A file is read only when the node prefix (text before the first '.')
                         // differs from the previous tag's, so tags of one node must sit next to
                         // each other in the collection; interleaved nodes cause one file read per
-                        // switch. If the file is missing, sOPCData keeps the previous node's text
-                        // and that node's values are published.
+                        // switch. Each node starts from no text and no file name, so a node
+                        // whose file is missing gets cleared values, not the previous node's.
                         if (tagData[0] != Tag.Name.Split('.')[0])
                         {
                             tagData = Tag.Name.Split('.');
+                            sOPCData = "";
+                            strFileName = "";
                             if (tagData[0] != "")
                             {
                                 NodeName = "";

@@ -132,5 +132,15 @@ namespace WelnoDor.Tests
             Assert.Equal("", Values()[0]);
             Assert.Contains("TagElement=WGRBogus", File.ReadAllText(LogPath));
         }
+
+        [Fact]
+        public void NodeWithoutFileGetsNoneOfThePreviousNodesValues()
+        {
+            File.WriteAllLines(TagListPath, new[] { "WGR1.Node.WGRNodeID", "WGR1.Node.WGRMACAddress", "WGR2.Node.WGRNodeID", "WGR2.Node.WGRMACAddress" });
+            File.WriteAllText(DataFile1, "NodeID,1,MACAddress,00:11:22:33:44:55");
+            Start();
+            WaitFor(() => Values()[2] is int);
+            Assert.Equal(new object[] { 1, "00:11:22:33:44:55", 0, "" }, Values());
+        }
     }
 }
