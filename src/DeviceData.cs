@@ -82,17 +82,26 @@ namespace WelnoDor
                 Global.logData.Log("GetLatestData()- Enter, Update Tags", MODULE_NAME,TextLogger.clsLog._logLevelType.logUIEvent);
                 while (m_bRun)
                 {
-                    UpdateTags(m_Svr.SLIKTags);
-                    Thread.Sleep(1000);
-                    // The registry is checked after each update and sleep, so a flagged tag-list
-                    // change is picked up within about one second; the flag is cleared only after
-                    // InitNamespace returns without throwing.
-                    int i = GetValueFromReg("OPCTagIsDirty");
-                    if (m_Server != null && i == 1)
+                    try
                     {
-                        m_Server.InitNamespace();
-                        SetValueInReg("OPCTagIsDirty", "0");
-                        Global.logData.Log("m_Server.InitNamespace()-successful ", MODULE_NAME, TextLogger.clsLog._logLevelType.logUIEvent);
+                        UpdateTags(m_Svr.SLIKTags);
+                        Thread.Sleep(1000);
+                        // The registry is checked after each update and sleep, so a flagged tag-list
+                        // change is picked up within about one second; the flag is cleared only after
+                        // InitNamespace returns without throwing.
+                        int i = GetValueFromReg("OPCTagIsDirty");
+                        if (m_Server != null && i == 1)
+                        {
+                            m_Server.InitNamespace();
+                            SetValueInReg("OPCTagIsDirty", "0");
+                            Global.logData.Log("m_Server.InitNamespace()-successful ", MODULE_NAME, TextLogger.clsLog._logLevelType.logUIEvent);
+                        }
+                    }
+                    catch (System.Exception e)
+                    {
+                        // A failed registry read or rebuild is logged and the next pass still
+                        // runs, so a flag left at 1 is tried again after the next update.
+                        Global.logData.Log("GetLatestData() Exception- " + e.Message, MODULE_NAME,TextLogger.clsLog._logLevelType.logError);
                     }
                 }
                 Global.logData.Log("GetLatestData()- Exit", MODULE_NAME,TextLogger.clsLog._logLevelType.logUIEvent);
@@ -100,8 +109,8 @@ namespace WelnoDor
             catch (System.Exception e)
             {
                 
-                // Any exception escaping a pass ends the loop and the thread; StopDataCollection
-                // still returns because Join finds the thread already finished.
+                // Only a failure outside the passes ends the thread; StopDataCollection still
+                // returns because Join finds the thread already finished.
                 Global.logData.Log("GetLatestData() Exception- " + e.Message, MODULE_NAME,TextLogger.clsLog._logLevelType.logError);
             }
         }
@@ -109,7 +118,7 @@ namespace WelnoDor
         {
             RegistryKey rk = Registry.LocalMachine.OpenSubKey("Software\\Cypress", false);
             // A missing value converts to 0, so no rebuild happens; a missing "Software\Cypress"
-            // key makes rk null and the throw ends the collection thread.
+            // key makes rk null and the throw is logged by the caller's pass.
             int iKeyValueLast = Convert.ToInt32(rk.GetValue(strKey));
             rk.Close();
             return iKeyValueLast;

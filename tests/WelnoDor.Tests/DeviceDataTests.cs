@@ -90,10 +90,13 @@ namespace WelnoDor.Tests
         }
 
         [Fact]
-        public void DirtyFlagRebuildsNamespaceFromTagListAndIsCleared()
+        public void DirtyFlagRebuildsNamespaceFromTagListAndIsClearedAfterAFailedRebuild()
         {
             Start();
             Assert.Equal(14, m_Svr.SLIKTags.Count);
+            File.Delete(TagListPath);
+            SetDirtyFlag("1");
+            WaitFor(() => File.ReadAllText(LogPath).Contains("GetLatestData() Exception-"));
             File.WriteAllLines(TagListPath, new[] { "WGR1.Node.WGRNodeID", " ", "WGR2.Node.WGRReading" });
             SetDirtyFlag("1");
             WaitFor(() => m_Svr.SLIKTags.Count == 2 && "0".Equals(DirtyFlag()));
@@ -134,13 +137,13 @@ namespace WelnoDor.Tests
         }
 
         [Fact]
-        public void NodeWithoutFileGetsNoneOfThePreviousNodesValues()
+        public void NodeWithoutFileOrNodeIDGetsNoneOfThePreviousNodesValues()
         {
-            File.WriteAllLines(TagListPath, new[] { "WGR1.Node.WGRNodeID", "WGR1.Node.WGRMACAddress", "WGR2.Node.WGRNodeID", "WGR2.Node.WGRMACAddress" });
+            File.WriteAllLines(TagListPath, new[] { "WGR1.Node.WGRNodeID", "WGR1.Node.WGRMACAddress", "WGR.Node.WGRNodeID", "WGR2.Node.WGRNodeID", "WGR2.Node.WGRMACAddress" });
             File.WriteAllText(DataFile1, "NodeID,1,MACAddress,00:11:22:33:44:55");
             Start();
-            WaitFor(() => Values()[2] is int);
-            Assert.Equal(new object[] { 1, "00:11:22:33:44:55", 0, "" }, Values());
+            WaitFor(() => Values()[3] is int);
+            Assert.Equal(new object[] { 1, "00:11:22:33:44:55", 0, 0, "" }, Values());
         }
     }
 }
