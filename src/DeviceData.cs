@@ -196,7 +196,7 @@ namespace WelnoDor
                     }
                     else
                     {
-                        Tag.SetVQT(NDI.SLIKDA.Interop.DefaultValues.SetVQT_Value, (short)192, NDI.SLIKDA.Interop.DefaultValues.SetVQT_Timestamp);
+                        Tag.SetVQT(NDI.SLIKDA.Interop.DefaultValues.SetVQT_Value, 192, NDI.SLIKDA.Interop.DefaultValues.SetVQT_Timestamp);
                     }
                 }
             }
@@ -225,15 +225,14 @@ namespace WelnoDor
                 if (OPCData != "")
                 {
                     string[] fieldData = OPCData.Split(',');
-                    int i = 0;
                     // The loop stops one short of the last field because each key's value is taken
                     // from the field after it. The text is read as alternating key,value pairs,
                     // e.g. "NodeID,7,RSSI,-60" gives NodeID 7 and RSSI -60; a value that matches a
                     // key name would also be read as a key.
-                    for (i = 0; i < fieldData.Length-1; i++)
+                    for (int i = 0; i < fieldData.Length-1; i++)
                     {
 
-                        string element = fieldData[i].ToString().Trim();
+                        string element = fieldData[i].Trim();
                         switch (element)
                         {
                             case "NodeID":     
